@@ -114,20 +114,20 @@ namespace Xfinium.Pdf.FlowDocument
       {
         Background?.Fill(canvas, x, y, widths.Sum(), height);
         row.Background?.Fill(canvas, x, y, widths.Sum(), height);
-        var left = x;
-        for (var i = 0; i < widths.Length; i++)
+        using (var border = Border == null ? null : new SKPaint { Color = Border.Color.Color, StrokeWidth = (float)Border.Width, Style = SKPaintStyle.Stroke, IsAntialias = true })
         {
-          if (i < cells.Count)
+          var left = x;
+          for (var i = 0; i < widths.Length; i++)
           {
-            cells[i].Cell.Background?.Fill(canvas, left, y, widths[i], height);
-            cells[i].Layout.Draw(canvas, left, y, height);
+            if (i < cells.Count)
+            {
+              cells[i].Cell.Background?.Fill(canvas, left, y, widths[i], height);
+              cells[i].Layout.Draw(canvas, left, y, height);
+            }
+            if (border != null)
+              canvas.DrawRect((float)left, (float)y, (float)widths[i], (float)height, border);
+            left += widths[i];
           }
-          if (Border != null)
-          {
-            using (var paint = new SKPaint { Color = Border.Color.Color, StrokeWidth = (float)Border.Width, Style = SKPaintStyle.Stroke, IsAntialias = true })
-              canvas.DrawRect((float)left, (float)y, (float)widths[i], (float)height, paint);
-          }
-          left += widths[i];
         }
       }, header);
     }
