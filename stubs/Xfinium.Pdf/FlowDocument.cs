@@ -159,7 +159,9 @@ namespace Xfinium.Pdf.FlowDocument
     public void AddContent(PdfFlowContent content)
     {
       var slices = content.Layout(BodyWidth);
-      BeforeContentDraw?.Invoke(this, new PdfFlowContentDrawEventArgs(content, new PdfRectangle(_page.Margins.Left, _y, BodyWidth, slices.Sum(s => s.Height)), CurrentPage()));
+      // The page is made first, so that the bounds are on it.
+      var page = CurrentPage();
+      BeforeContentDraw?.Invoke(this, new PdfFlowContentDrawEventArgs(content, new PdfRectangle(_page.Margins.Left, _y, BodyWidth, slices.Sum(s => s.Height)), page));
       CurrentPage();
 
       var heading = content as PdfFlowHeadingContent;
