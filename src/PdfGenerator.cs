@@ -91,8 +91,8 @@ namespace ZALVAREN.Documentation.Generator
         var serializer = new System.Xml.Serialization.XmlSerializer(typeof(Navigation));
         var navigation = (Navigation)serializer.Deserialize(xmlContent);
 
-        // Blocking on .Result is workable here because the work runs in Task.Run, which does not
-        // capture a synchronization context.
+        // Blocking on .Result is workable here because the work runs in Task.Run and the awaits
+        // below do not resume on the caller's synchronization context.
         return CreatePdfDocumentAsync(navigation, destinationPath).Result;
       }
       catch (Exception ex)
@@ -109,7 +109,7 @@ namespace ZALVAREN.Documentation.Generator
         var serializer = new System.Xml.Serialization.XmlSerializer(typeof(Navigation));
         var navigation = (Navigation)serializer.Deserialize(xmlContent);
 
-        return await CreatePdfDocumentAsync(navigation, pdfStream);
+        return await CreatePdfDocumentAsync(navigation, pdfStream).ConfigureAwait(false);
       }
       catch (Exception ex)
       {
@@ -128,7 +128,7 @@ namespace ZALVAREN.Documentation.Generator
         {
           using (var pdfStream = File.Create(destinationPath))
           {
-            result = await CreatePdfDocumentAsync(navigation, pdfStream);
+            result = await CreatePdfDocumentAsync(navigation, pdfStream).ConfigureAwait(false);
           }
         }
       }
@@ -147,8 +147,7 @@ namespace ZALVAREN.Documentation.Generator
       var result = false;
 
       // The instance fields are reset per call and shared, so one generator must not run two
-      // documents at the same time. _currentPage and _vendorImage are never reset, so reusing an
-      // instance continues the page count and keeps the first vendor image.
+      // documents at the same time.
       await System.Threading.Tasks.Task.Run(() =>
       {
         try
@@ -167,11 +166,15 @@ namespace ZALVAREN.Documentation.Generator
           _pdfDocument.BeforeContentDraw += OnBeforeContentDraw;
           
           _navigation = navigation;
+          _vendorImage = null;
+          _currentPage = 0;
+          _nextPageIsToc = false;
+          _withToc = false;
 
           if (pdfStream != null && _navigation != null)
           {
-            // This returns true even when generation failed inside GenerateDocumentation, because
-            // that method logs its own exceptions and does not rethrow them.
+            // GenerateDocumentation logs its own exceptions and rethrows them, so a failed
+            // document is not saved and gives false.
             this.GenerateDocumentation(true, null);
 
             _pdfDocument.Save(pdfStream);
@@ -184,7 +187,7 @@ namespace ZALVAREN.Documentation.Generator
           System.Diagnostics.Trace.WriteLine("Error while generating the PDF: " + ex.Message);
           result = false;
         }
-      });
+      }).ConfigureAwait(false);
 
       return result;
     }
@@ -366,6 +369,7 @@ namespace ZALVAREN.Documentation.Generator
       catch (Exception ex)
       {
         System.Diagnostics.Trace.WriteLine("ShowDocumentation Exception: " + ex.Message);
+        throw;
       }
     }
 
@@ -1045,7 +1049,7 @@ namespace ZALVAREN.Documentation.Generator
           // start flush against the top margin.
           if (string.IsNullOrEmpty(text))
           {
-            this.AddEmptyContent(0); // Abstandszeile.
+            this.AddEmptyContent(_fontsUsed[0]); // Abstandszeile.
           }
         }
 
@@ -1142,7 +1146,7 @@ namespace ZALVAREN.Documentation.Generator
       {
         for (int c = 0; c < rows; c++)
         {
-          var text = er.ArrayElements[c].Rows[i].Text;
+          var text = er.ArrayElements[c].Rows[i].Value;
           var columnWidth = PdfTextEngine.MeasureString(text, bold_font).Width + supBase;
 
           if (maxWidths[c] < columnWidth)
@@ -1195,10 +1199,10 @@ namespace ZALVAREN.Documentation.Generator
             {
               var maxValue = unordered.Max();
               unordered.Remove(maxValue);
-              // IndexOf on the unchanged copy finds the first column with that width. When two
-              // columns tie, the same position is narrowed twice, so the loop depends on the later
-              // sum check.
+              // IndexOf on the copy finds the first column with that width that is not narrowed
+              // yet. A narrowed position is marked, so of two tied columns each is narrowed once.
               int position = ordered.IndexOf(maxValue);
+              ordered[position] = double.NaN;
               var a = widths[position];
               maxWidths[position] = a;
               maxSum = maxSum - (maxValue - a);

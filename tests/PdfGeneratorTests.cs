@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using UglyToad.PdfPig;
 using Xunit;
@@ -47,7 +48,9 @@ public class PdfGeneratorTests
   [Fact]
   public void XmlFileToPdfFile()
   {
-    var pages = Render(Doc(Setting("Cover", "1"), Page("First", Row("Label", "Value"), Page("Child")) + Page("Second")));
+    var generator = new PdfGenerator();
+    var xml = Doc(Setting("Cover", "1"), Page("First", Row("Label", "Value"), Page("Child")) + Page("Second"));
+    var pages = Render(xml, generator);
 
     Assert.Equal(3, pages.Length);
     Assert.Contains("Title", pages[0].Text);
@@ -57,6 +60,33 @@ public class PdfGeneratorTests
     Assert.Contains("Page 3", pages[2].Text);
     foreach (var text in new[] { "1 Device data", "2 First", "2.1 Child", "3 Second", "LabelValue" })
       Assert.Contains(text, pages[2].Text);
+
+    // A second document from the same generator counts its pages anew.
+    var again = Render(xml, generator);
+    Assert.Contains("Page 1", again[0].Text);
+    Assert.Contains("Page 3", again[2].Text);
+  }
+
+  // A UI thread blocked in the synchronous call: what is posted to it never runs.
+  private sealed class BlockedContext : SynchronizationContext
+  {
+    public override void Post(SendOrPostCallback callback, object state) { }
+  }
+
+  [Fact]
+  public void SynchronousCallFinishesOnABlockedSynchronizationContext()
+  {
+    var result = false;
+    var thread = new Thread(() =>
+    {
+      SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+      using (var xml = new MemoryStream(Encoding.UTF8.GetBytes(Doc("", Page("First")))))
+        result = new PdfGenerator().CreatePdfDocument(xml, Path.GetTempFileName());
+    }) { IsBackground = true };
+    thread.Start();
+
+    Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
+    Assert.True(result);
   }
 
   [Fact]
@@ -100,6 +130,9 @@ public class PdfGeneratorTests
   public void XmlThatDoesNotFitTheFormatGivesFalse()
   {
     using (var xml = new MemoryStream(Encoding.UTF8.GetBytes("<Navigation><Items><NavPage><TabPosPercent>wide</TabPosPercent></NavPage></Items></Navigation>")))
+      Assert.False(new PdfGenerator().CreatePdfDocument(xml, Path.GetTempFileName()));
+
+    using (var xml = new MemoryStream(Encoding.UTF8.GetBytes(Doc("", Page("First", "<ElementResult><Picture>Missing</Picture></ElementResult>")))))
       Assert.False(new PdfGenerator().CreatePdfDocument(xml, Path.GetTempFileName()));
   }
 
