@@ -393,7 +393,6 @@ namespace ZALVAREN.Documentation.Generator
         _pdfDocument.StartNewPage();
       }
 
-      var subPages = rootPage.SplitPageAllowed;
       if (rootPage.Text == null)
         rootPage.Text = rootPage.Name;
       // The heading numbers are built from the parent chain, for example "2." plus 3 gives "2.3".
@@ -406,7 +405,6 @@ namespace ZALVAREN.Documentation.Generator
 
       this.AddHeadlineContent(text, headLevel, rootPage.Underlined);
 
-      var lineSpace = this.GetValue("WideLineSpacing") == "1";
       if (rootPage.Items.Count > 0)
         this.AddEmptyContent(new PdfUnicodeTrueTypeFont(_fontBaseRegular, _fontsUsed[0].Size / 2)); // Abstandszeile.
 
@@ -445,7 +443,6 @@ namespace ZALVAREN.Documentation.Generator
           var flowTable = new PdfFlowTableContent(4);
           flowTable.OuterMargins = new PdfFlowContentMargins(0, 0, 0, _fontsUsed[0].Size * LINE_SPACING_DEFAULT - _fontsUsed[0].Size);
           (flowTable.DefaultCell as PdfFlowTableStringCell).Font = _fontsUsed[0];
-          var lineSpace = this.GetValue("WideLineSpacing") == "1";
 
           flowTable.Columns[0].WidthIsRelativeToTable = true;
           flowTable.Columns[1].WidthIsRelativeToTable = true;
@@ -800,7 +797,6 @@ namespace ZALVAREN.Documentation.Generator
         if (picture == null)
         {
           var assembly = typeof(PdfGenerator).Assembly;
-          var assemblyName = assembly.GetName().Name;
           _vendorImage = new PdfPngImage(assembly.GetManifestResourceStream(GetType().Namespace + ".Resources.Empty.png"));
         }
         else

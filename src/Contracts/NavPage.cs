@@ -17,8 +17,6 @@ namespace ZALVAREN.Documentation.Contracts
 
     public bool AddPageBreak { get; set; }
 
-    public bool SplitPageAllowed { get; set; }
-
     public bool Underlined { get; set; }
 
     /// <summary>The label column's share of the width in percent; -1 inherits the parent's.</summary>
