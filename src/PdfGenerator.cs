@@ -993,7 +993,7 @@ namespace ZALVAREN.Documentation.Generator
         {
           rawHeight = bitmap.Height;
           rawWidth = bitmap.Width;
-          rRawAspectRatio = (float)rawHeight / (float)rawWidth;
+          rRawAspectRatio = (float)rawHeight / rawWidth;
 
           using (var image = SKImage.FromBitmap(bitmap))
           using (var data = image.Encode())
@@ -1266,7 +1266,7 @@ namespace ZALVAREN.Documentation.Generator
         flowTable.Rows.Add(r1);
       }
 
-      var table_height = flowTable.GetContentHeight((double)tablewidth);
+      var table_height = flowTable.GetContentHeight(tablewidth);
       var availableSpace = _pdfDocument.GetAvailableSpace();
       // A new page is started only when the table does not fit and less than about 140 pt is left.
       // A longer table on a page with more room is allowed to split across pages.
