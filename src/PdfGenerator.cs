@@ -227,7 +227,7 @@ namespace ZALVAREN.Documentation.Generator
       if (this.GetValue("HideDeviceDate") != "1")
       {
         // Create a new NavPage at the root-level.
-        if (_navigation.Items.Find(image => image.Name == "DeviceData") == null)
+        if (_navigation.Items.Find(page => page.Name == "DeviceData") == null)
         {
           var pageDeviceData = new NavPage() { Name = "DeviceData", Text = this.GetValue("DeviceData") };
           foreach (var deviceData in _navigation.DeviceData)
@@ -1066,10 +1066,10 @@ namespace ZALVAREN.Documentation.Generator
     /// <returns>Always true.</returns>
     private bool AddTable(ElementResult er)
     {
-      // Here "rows" is actually the column count: each ArrayElement is one column, and its Rows
-      // hold the cells. Every column is assumed to have at least as many Rows as the first one. An
-      // empty table is skipped before any text or spacing is emitted.
-      var rows = er.ArrayElements.Count;
+      // Each ArrayElement is one column, and its Rows hold the cells. Every column is assumed to
+      // have at least as many Rows as the first one. An empty table is skipped before any text or
+      // spacing is emitted.
+      var columnCount = er.ArrayElements.Count;
       var numberOfArrayElementRows = er.ArrayElements[0].Rows.Count;
 
       if (numberOfArrayElementRows == 0)
@@ -1090,7 +1090,7 @@ namespace ZALVAREN.Documentation.Generator
 
       var tablewidth = PAGE_WIDTH - MARGIN_LEFT - MARGIN_RIGHT;
 
-      var flowTable = new PdfFlowTableContent(rows);
+      var flowTable = new PdfFlowTableContent(columnCount);
       flowTable.Border = new PdfPen(PdfRgbColor.DarkGray, 0.5);
       flowTable.MinRowHeight = _fontsUsed[0].Size * LINE_SPACING_DEFAULT;
       (flowTable.DefaultCell as PdfFlowTableStringCell).Font = _fontsUsed[3];
@@ -1098,16 +1098,16 @@ namespace ZALVAREN.Documentation.Generator
       var bold_font = new PdfUnicodeTrueTypeFont(_fontsUsed[0]) { Bold = true };
       var normal_font = _fontsUsed[0];
 
-      double[] widths = new double[rows];
-      double[] minWidths = new double[rows];
-      double[] maxWidths = new double[rows];
+      double[] widths = new double[columnCount];
+      double[] minWidths = new double[columnCount];
+      double[] maxWidths = new double[columnCount];
 
       // Two spaces of padding are added to every measured width, so that text does not touch the
       // cell borders.
       double supBase = PdfTextEngine.MeasureString("  ", normal_font).Width;
 
       // 1. Get for each column min/max widths based on caption.
-      for (int c = 0; c < rows; c++)
+      for (int c = 0; c < columnCount; c++)
       {
         var text = er.ArrayElements[c].Text;
 
@@ -1140,7 +1140,7 @@ namespace ZALVAREN.Documentation.Generator
       // 2. Get for each column min/max width based of values.
       for (int i = 0; i < numberOfArrayElementRows; i++)
       {
-        for (int c = 0; c < rows; c++)
+        for (int c = 0; c < columnCount; c++)
         {
           var text = er.ArrayElements[c].Rows[i].Value;
           var columnWidth = PdfTextEngine.MeasureString(text, bold_font).Width + supBase;
@@ -1167,7 +1167,7 @@ namespace ZALVAREN.Documentation.Generator
       var summin = minWidths.Sum();
       var sumwrd = widths.Sum();
 
-      var arrColOld = new string[rows];
+      var captions = new string[columnCount];
       var caption = false;
       var noCaption = false;
 
@@ -1213,27 +1213,27 @@ namespace ZALVAREN.Documentation.Generator
       // proportionally to fill the table, and equal columns are used when they still overflow. For
       // example, with a table width of 482 and maxWidths of [100, 141], the columns become 200 and
       // 282.
-      for (var c = 0; c < rows; c++)
+      for (var c = 0; c < columnCount; c++)
       {
-        var arrCol = er.ArrayElements[c].Text;
+        var captionText = er.ArrayElements[c].Text;
         // caption requires a non-blank header text. noCaption is also true for whitespace-only
         // header text, which is then written as an ordinary first row instead of a styled header.
-        caption = caption | !string.IsNullOrWhiteSpace(arrCol);
-        noCaption = noCaption | !string.IsNullOrEmpty(arrCol);
-        arrColOld[c] = arrCol;
+        caption = caption | !string.IsNullOrWhiteSpace(captionText);
+        noCaption = noCaption | !string.IsNullOrEmpty(captionText);
+        captions[c] = captionText;
         flowTable.Columns[c].WidthIsRelativeToTable = false;
         if (er.ArrayElements[c].WidthSpecified)
           flowTable.Columns[c].Width = (int)(tablewidth * er.ArrayElements[c].Width / 100);
         else if (summax < tablewidth)
           flowTable.Columns[c].Width = (int)(tablewidth / summax * maxWidths[c]);
         else
-          flowTable.Columns[c].Width = (int)(tablewidth / rows);
+          flowTable.Columns[c].Width = (int)(tablewidth / columnCount);
       }
 
       if (caption)
       {
         // table with caption
-        var r1 = flowTable.HeaderRows.AddRowWithCells(arrColOld);
+        var r1 = flowTable.HeaderRows.AddRowWithCells(captions);
         for (int j = 0; j < r1.Cells.Count; j++)
         {
           (r1.Cells[j] as PdfFlowTableStringCell).Font = bold_font;
@@ -1249,8 +1249,8 @@ namespace ZALVAREN.Documentation.Generator
       {
         // table with no caption; values in first row
         var r1 = new PdfFlowTableRow();
-        for (var j = 0; j < rows; j++)
-          r1.Cells.Add(new PdfFlowTableStringCell(arrColOld.ElementAtOrDefault(j)) { Multiline = true, Font = normal_font });
+        for (var j = 0; j < columnCount; j++)
+          r1.Cells.Add(new PdfFlowTableStringCell(captions.ElementAtOrDefault(j)) { Multiline = true, Font = normal_font });
         flowTable.Rows.Add(r1);
       }
 
@@ -1258,7 +1258,7 @@ namespace ZALVAREN.Documentation.Generator
       for (int i = 0; i < numberOfArrayElementRows; i++)
       {
         var r1 = new PdfFlowTableRow();
-        for (var j = 0; j < rows; j++)
+        for (var j = 0; j < columnCount; j++)
         {
           var stringCell = new PdfFlowTableStringCell(er.ArrayElements[j].Rows[i].Value) { Font = normal_font, HorizontalAlign = PdfGraphicAlign.Center, VerticalAlign = PdfGraphicAlign.Center, Multiline = true, ForceLongWordsWrap = true };
           r1.Cells.Add(stringCell);
@@ -1370,8 +1370,8 @@ namespace ZALVAREN.Documentation.Generator
       foreach (var key in dic.Keys)
       {
         int i = 0;
-        var exit = true;
-        while (exit)
+        var scanning = true;
+        while (scanning)
         {
           // When the paragraph holds a non-text block, such as the inserted symbol from an earlier
           // key, this cast yields null and the following access throws.
@@ -1433,7 +1433,7 @@ namespace ZALVAREN.Documentation.Generator
           i++;
           if (i >= firstParagraph.Blocks.Count)
           {
-            exit = false;
+            scanning = false;
           }
         }
       }
