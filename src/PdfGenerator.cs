@@ -476,11 +476,11 @@ namespace ZALVAREN.Documentation.Generator
             var text = er.Text;
             if (_isJapanese)
             {
-              // 490 - 8 approximates the usable text width in points, so a column of 47 % wraps at
-              // about 226.5 pt. The Japanese text is pre-broken into lines by measuring the split
+              // The text width between the margins is 482 pt, so a column of 47 % wraps at about
+              // 226.5 pt. The Japanese text is pre-broken into lines by measuring the split
               // chunks. Each chunk is appended while the line stays narrower than that width;
               // otherwise the line is closed. A single chunk wider than the column is kept whole.
-              var width = flowTable.Columns[1].Width * (490 - 8) / 100;
+              var width = flowTable.Columns[1].Width * (PAGE_WIDTH - MARGIN_LEFT - MARGIN_RIGHT) / 100;
               var splitted = LineBreakerJapanese.Split(text).ToArray();
               var lineText = splitted[0];
               var lines = new List<string>();
@@ -564,7 +564,7 @@ namespace ZALVAREN.Documentation.Generator
             var text = er.Message;
             if (_isJapanese)
             {
-              var width = flowTable.Columns[1].Width * (490 - 8) / 100;
+              var width = flowTable.Columns[1].Width * (PAGE_WIDTH - MARGIN_LEFT - MARGIN_RIGHT) / 100;
               var splitted = LineBreakerJapanese.Split(text).ToArray();
               var lineText = splitted[0];
               var lines = new List<string>();
@@ -1268,9 +1268,9 @@ namespace ZALVAREN.Documentation.Generator
 
       var table_height = flowTable.GetContentHeight(tablewidth);
       var availableSpace = _pdfDocument.GetAvailableSpace();
-      // A new page is started only when the table does not fit and less than about 140 pt is left.
-      // A longer table on a page with more room is allowed to split across pages.
-      if (availableSpace.Height < table_height && availableSpace.Height < 140.33333333333334)
+      // A new page is started only when the table does not fit and less than a sixth of the page
+      // height is left. A longer table on a page with more room is allowed to split across pages.
+      if (availableSpace.Height < table_height && availableSpace.Height < PAGE_HEIGHT / 6)
       {
         _pdfDocument.StartNewPage();
       }
