@@ -663,14 +663,14 @@ namespace ZALVAREN.Documentation.Generator
       flowTable.Background = grayBackground;
 
       var row1 = new PdfFlowTableRow();
-      row1.Cells.Add(new PdfFlowTableStringCell(title) { InnerMargins = new PdfFlowContentMargins(5, 5, MARGIN_FOOTER_BOTTOM, 10), Font = titleFont, Background = grayBackground });
+      row1.Cells.Add(new PdfFlowTableStringCell(title) { InnerMargins = new PdfFlowContentMargins(5, 5, 15, 10), Font = titleFont, Background = grayBackground });
       row1.Cells.Add(new PdfFlowTableStringCell());
       flowTable.Rows.Add(row1);
 
       if (!string.IsNullOrWhiteSpace(description))
       {
         row1 = new PdfFlowTableRow();
-        row1.Cells.Add(new PdfFlowTableStringCell(description) { InnerMargins = new PdfFlowContentMargins(5, 5, MARGIN_FOOTER_BOTTOM, 10), Multiline = true, Font = new PdfUnicodeTrueTypeFont(_fontBaseRegular, 12), Background = grayBackground });
+        row1.Cells.Add(new PdfFlowTableStringCell(description) { InnerMargins = new PdfFlowContentMargins(5, 5, 15, 10), Multiline = true, Font = new PdfUnicodeTrueTypeFont(_fontBaseRegular, 12), Background = grayBackground });
         flowTable.Rows.Add(row1);
       }
 
