@@ -961,12 +961,12 @@ namespace ZALVAREN.Documentation.Generator
     /// <summary>
     /// Adds a (picture) image to the document.
     /// </summary>
-    /// <param name="fileName">Name of the picture.</param>
+    /// <param name="pictureName">Name of the picture.</param>
     /// <param name="text">The text.</param>
     /// <param name="description">The description.</param>
-    private void AddImage(string fileName, string text = "", string description = "")
+    private void AddImage(string pictureName, string text = "", string description = "")
     {
-      var picture = _navigation.Pictures.Find(image => image.Name == fileName);
+      var picture = _navigation.Pictures.Find(image => image.Name == pictureName);
 
       var hasText = !string.IsNullOrEmpty(text);
       var hasDescription = !string.IsNullOrEmpty(description);
@@ -1104,14 +1104,14 @@ namespace ZALVAREN.Documentation.Generator
 
       // Two spaces of padding are added to every measured width, so that text does not touch the
       // cell borders.
-      double supBase = PdfTextEngine.MeasureString("  ", normal_font).Width;
+      double padding = PdfTextEngine.MeasureString("  ", normal_font).Width;
 
       // 1. Get for each column min/max widths based on caption.
       for (int c = 0; c < columnCount; c++)
       {
         var text = er.ArrayElements[c].Text;
 
-        var colwidth = PdfTextEngine.MeasureString(text, bold_font).Width + supBase;
+        var colwidth = PdfTextEngine.MeasureString(text, bold_font).Width + padding;
         if (maxWidths[c] < colwidth)
           maxWidths[c] = colwidth;
         // For the caption, this chooses a wrapped width near half the caption's width. minWidths
@@ -1122,7 +1122,7 @@ namespace ZALVAREN.Documentation.Generator
         var diff = limit;
         foreach (var word in text.Split(new[] { ' ', '\r', '\n', '\t' }))
         {
-          var wordWidth = PdfTextEngine.MeasureString(word, bold_font).Width + supBase;
+          var wordWidth = PdfTextEngine.MeasureString(word, bold_font).Width + padding;
           if (widths[c] < wordWidth)
             widths[c] = wordWidth;
           wordSum += wordWidth;
@@ -1143,7 +1143,7 @@ namespace ZALVAREN.Documentation.Generator
         for (int c = 0; c < columnCount; c++)
         {
           var text = er.ArrayElements[c].Rows[i].Value;
-          var columnWidth = PdfTextEngine.MeasureString(text, bold_font).Width + supBase;
+          var columnWidth = PdfTextEngine.MeasureString(text, bold_font).Width + padding;
 
           if (maxWidths[c] < columnWidth)
             maxWidths[c] = columnWidth;
@@ -1154,7 +1154,7 @@ namespace ZALVAREN.Documentation.Generator
 
           foreach (var word in text.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries))
           {
-            var wordWidth = PdfTextEngine.MeasureString(word, bold_font).Width + supBase;
+            var wordWidth = PdfTextEngine.MeasureString(word, bold_font).Width + padding;
 
             if (widths[c] < wordWidth)
               widths[c] = wordWidth;
