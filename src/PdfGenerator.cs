@@ -333,8 +333,7 @@ namespace ZALVAREN.Documentation.Generator
 
         if (_withToc)
         {
-          PdfStructureElement tocElement;
-          tocElement = new PdfStructureElement("Sect");
+          var tocElement = new PdfStructureElement("Sect");
           tocElement.Title = this.GetValue("TableOfContent");
 
           _pdfDocument.ParentStructureElementForContent.AppendChild(tocElement);
